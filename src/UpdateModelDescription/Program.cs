@@ -168,7 +168,7 @@ namespace UpdateModelDescription
             oReader = new XmlTextReader(sr);
             oReader.XmlResolver = null;
 
-            for (int j = 1; j < table.Rows.Count; j++)
+            for (int j = 1; j <= table.Rows.Count; j++)
             {
                 TextWriter tw = new StringWriter();
                 XmlTextWriter tempXmlTxtWriter = new XmlTextWriter(tw);
@@ -223,7 +223,7 @@ namespace UpdateModelDescription
                 }
 
                 // process the next row in the loop...
-                sr = new StringReader(table.Rows[j]["AssetMessage"].ToString());
+                sr = new StringReader(j < table.Rows.Count ? table.Rows[j]["AssetMessage"].ToString() : string.Empty);
                 oReader = new XmlTextReader(sr);
                 oReader.XmlResolver = null;
             }
@@ -244,7 +244,8 @@ namespace UpdateModelDescription
                 }
             }
 
-            while (xmlTxtRdr.Read())
+            xmlTxtRdr.Read();
+            while (!xmlTxtRdr.EOF && xmlTxtRdr.NodeType != XmlNodeType.EndElement)
             {
                 xmlTxtWrtr.WriteNode(xmlTxtRdr, true);
             }
