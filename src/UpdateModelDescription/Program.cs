@@ -164,7 +164,7 @@ namespace UpdateModelDescription
             XmlTextReader oReader;
 
             // process the first entry before the loop...
-            StringReader sr = new StringReader(table.Rows[0]["AssetMessage"].ToString());
+            StringReader sr = new StringReader(table.Rows.Count > 0 ? table.Rows[0]["AssetMessage"].ToString() : string.Empty);
             oReader = new XmlTextReader(sr);
             oReader.XmlResolver = null;
 
@@ -187,6 +187,7 @@ namespace UpdateModelDescription
                     // Delete the row
                     try
                     {
+                        cmd.Transaction = conn.BeginTransaction();
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@historyID", table.Rows[j]["HistoryID"]);
                         cmd.CommandText = "DELETE FROM AssetHistory WHERE(HistoryID = @historyID)";
@@ -195,6 +196,7 @@ namespace UpdateModelDescription
                     catch
                     {
                         Console.WriteLine("Failure deleting DB row " + j);
+                        conn.Close();
                         return;
                     }
 
@@ -211,10 +213,13 @@ namespace UpdateModelDescription
                                           "VALUES(@historyID, @uniqueID, @serverTimeStamp, @assetMessage)";
 
                         cmd.ExecuteNonQuery();
+                        cmd.Transaction.Commit();
                     }
                     catch 
                     {
                         Console.WriteLine("Failure inserting DB row " + j);
+                        cmd.Transaction.Rollback();
+                        conn.Close();
                         return;
                     }
 
@@ -397,8 +402,8 @@ namespace UpdateModelDescription
                                                                         " INTO #temp2 FROM Family" +
                                                                         " GROUP BY Family, DeviceTypeID" +
                                                                         " HAVING(COUNT(Family+CAST(DeviceTypeID AS nvarchar(30))) > 1);\r\n" +
-                                                     " Update Models set FamilyID = #temp2.MinFamilyID from Models m join Family f on m.FamilyID = f.FamilyID join DeviceTypes t on f.DeviceTypeID=t.DeviceTypeID,#Temp2 where f.Family = #temp2.Family AND m.FamilyID <> #temp2.MinFamilyID;\r\n" +
-                                                     " Update Objects set FamilyID = #temp2.MinFamilyID from Objects o join Family f on o.FamilyID = f.FamilyID join DeviceTypes t on f.DeviceTypeID=t.DeviceTypeID,#Temp2 where f.Family = #temp2.Family AND o.FamilyID <> #temp2.MinFamilyID;\r\n" +
+                                                     " Update Models set FamilyID = #temp2.MinFamilyID from Models m join Family f on m.FamilyID = f.FamilyID join DeviceTypes t on f.DeviceTypeID=t.DeviceTypeID,#Temp2 where f.Family+CAST(f.DeviceTypeID AS nvarchar(30)) = #temp2.FamilyKey AND m.FamilyID <> #temp2.MinFamilyID;\r\n" +
+                                                     " Update Objects set FamilyID = #temp2.MinFamilyID from Objects o join Family f on o.FamilyID = f.FamilyID join DeviceTypes t on f.DeviceTypeID=t.DeviceTypeID,#Temp2 where f.Family+CAST(f.DeviceTypeID AS nvarchar(30)) = #temp2.FamilyKey AND o.FamilyID <> #temp2.MinFamilyID;\r\n" +
                                                      " DELETE Family FROM Family, #temp2 WHERE Family.Family+CAST(DeviceTypeID AS nvarchar(30)) = #temp2.FamilyKey AND Family.FamilyID <> #temp2.MinFamilyID;\r\n" +
                                                      " drop table #temp1;\r\n" +
                                                      " drop table #temp2;\r\n",
@@ -489,7 +494,8 @@ namespace UpdateModelDescription
                     cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@newName", newName);
                     cmd.Parameters.AddWithValue("@oldName", rows[i]["Name"].ToString());
-                    cmd.CommandText = "Update NetworkDevices set Name=@newName where name = @oldName";
+                    cmd.Parameters.AddWithValue("@uniqueID", rows[i]["UniqueID"]);
+                    cmd.CommandText = "Update NetworkDevices set Name=@newName where name = @oldName and UniqueID = @uniqueID";
                     int rowsUpd = cmd.ExecuteNonQuery();
                     Console.WriteLine("Rows Updated = {0}", rowsUpd);
                 }

@@ -16,7 +16,7 @@ namespace UpdateModelDescription.Tests
 
         string Run(string idrsRows, string monitorRows = "", string parts = "<Parts/>", bool registry = true)
         {
-            Make("IDRS", "INSERT INTO AssetHistory VALUES (1, X'41', 't1', '<Other/>');" + idrsRows);
+            Make("IDRS", idrsRows);
             Make("SystemMonitor", monitorRows);
             File.WriteAllText(Path.Combine(dir, "SSOneWirePartNumbers.xml"), parts);
             File.WriteAllText(Path.Combine(dir, "ntlm"), "DOMAIN:user:password\n");
@@ -72,12 +72,23 @@ namespace UpdateModelDescription.Tests
         [Fact]
         public void DevInfoMessagesBecomeEventMessages()
         {
-            string output = Run("INSERT INTO AssetHistory VALUES (2, X'4243', 't2', '<DevInfo Serial=\"S1\" Model=\"CK3\"><A x=\"1\"/><B>b</B><C/></DevInfo>')," +
+            string output = Run("INSERT INTO AssetHistory VALUES (1, X'41', 't1', '<Other/>'), (2, X'4243', 't2', '<DevInfo Serial=\"S1\" Model=\"CK3\"><A x=\"1\"/><B>b</B><C/></DevInfo>')," +
                                 "(3, X'44', 't3', '<Event q=\"2\"/>'), (4, X'45', 't4', '<DevInfo Serial=\"S2\"><A/>t<B/></DevInfo>');");
             Assert.Contains("Fixed 2 entries", output);
             Assert.Equal("1|41|t1|<Other/>;2|4243|t2|<Event Serial=\"S1\" Model=\"CK3\"><A x=\"1\" /><B>b</B><C /></Event>;" +
                          "3|44|t3|<Event q=\"2\"/>;4|45|t4|<Event Serial=\"S2\"><A />t<B /></Event>",
                          Query("IDRS", "SELECT * FROM AssetHistory ORDER BY HistoryID"));
+        }
+
+        [Fact]
+        public void AFailedReinsertKeepsTheDevInfoRowAndTheOtherJobsRun()
+        {
+            string output = Run("INSERT INTO AssetHistory VALUES (1, X'41', 't1', '<DevInfo/>');" +
+                                "CREATE TRIGGER identity BEFORE INSERT ON AssetHistory BEGIN SELECT RAISE(ABORT, 'explicit HistoryID'); END;",
+                                "INSERT INTO NetworkDevices VALUES ('q', 'bad name', X'41');");
+            Assert.Contains("Failure inserting DB row 0", output);
+            Assert.Equal("1|<DevInfo/>", Query("IDRS", "SELECT HistoryID, AssetMessage FROM AssetHistory"));
+            Assert.Equal("A", Query("SystemMonitor", "SELECT Name FROM NetworkDevices"));
         }
 
         [Fact]
@@ -91,12 +102,12 @@ namespace UpdateModelDescription.Tests
         [Fact]
         public void DuplicateDeviceTypesAndFamiliesAreMerged()
         {
-            Run("INSERT INTO DeviceTypes VALUES (1, 'CK'), (2, 'CK'); INSERT INTO Family VALUES (10, 'F1', 2), (11, 'F2', 1), (12, 'F2', 1);" +
-                "INSERT INTO Models VALUES (20, 'm', 'n', 12); INSERT INTO Objects VALUES (100, 'O', NULL, 2, 12, NULL);");
-            Assert.Equal("1|CK", Query("IDRS", "SELECT * FROM DeviceTypes"));
-            Assert.Equal("10|F1|1;11|F2|1", Query("IDRS", "SELECT * FROM Family ORDER BY FamilyID"));
-            Assert.Equal("11", Query("IDRS", "SELECT FamilyID FROM Models"));
-            Assert.Equal("1|11", Query("IDRS", "SELECT DeviceTypeID, FamilyID FROM Objects"));
+            Run("INSERT INTO DeviceTypes VALUES (1, 'CK'), (2, 'CK'), (3, 'CN'); INSERT INTO Family VALUES (10, 'F1', 2), (11, 'F2', 1), (12, 'F2', 1), (13, 'F2', 3);" +
+                "INSERT INTO Models VALUES (20, 'm', 'n', 12), (21, 'm', 'n', 13); INSERT INTO Objects VALUES (100, 'O', NULL, 2, 12, NULL), (101, 'O', NULL, 3, 13, NULL);");
+            Assert.Equal("1|CK;3|CN", Query("IDRS", "SELECT * FROM DeviceTypes ORDER BY DeviceTypeID"));
+            Assert.Equal("10|F1|1;11|F2|1;13|F2|3", Query("IDRS", "SELECT * FROM Family ORDER BY FamilyID"));
+            Assert.Equal("11;13", Query("IDRS", "SELECT FamilyID FROM Models ORDER BY ModelID"));
+            Assert.Equal("1|11;3|13", Query("IDRS", "SELECT DeviceTypeID, FamilyID FROM Objects ORDER BY ObjectID"));
         }
 
         [Fact]
@@ -120,8 +131,9 @@ namespace UpdateModelDescription.Tests
         [Fact]
         public void InvalidDeviceNamesTakeTheirUniqueID()
         {
-            Run("", "INSERT INTO NetworkDevices VALUES ('q', 'bad name', X'44455630'), ('q', 'Good-01', X'41');");
-            Assert.Equal("DEV0;Good-01", Query("SystemMonitor", "SELECT Name FROM NetworkDevices ORDER BY rowid"));
+            // an empty AssetHistory stops no job
+            Run("", "INSERT INTO NetworkDevices VALUES ('q', 'bad name', X'44455630'), ('q', 'Good-01', X'41'), ('q', 'bad name', X'44455631');");
+            Assert.Equal("DEV0;Good-01;DEV1", Query("SystemMonitor", "SELECT Name FROM NetworkDevices ORDER BY rowid"));
         }
 
         [Fact]
@@ -129,7 +141,7 @@ namespace UpdateModelDescription.Tests
         {
             string output = Run("INSERT INTO AssetHistory VALUES (2, X'42', 't2', '<DevInfo/>');", "INSERT INTO NetworkDevices VALUES ('q', 'bad name', X'41');", registry: false);
             Assert.Contains("Unable to get SmartSystems Sql Instance", output);
-            Assert.Equal("1|<Other/>;2|<DevInfo/>", Query("IDRS", "SELECT HistoryID, AssetMessage FROM AssetHistory ORDER BY HistoryID"));
+            Assert.Equal("2|<DevInfo/>", Query("IDRS", "SELECT HistoryID, AssetMessage FROM AssetHistory ORDER BY HistoryID"));
             Assert.Equal("bad name", Query("SystemMonitor", "SELECT Name FROM NetworkDevices"));
         }
     }
