@@ -142,7 +142,7 @@ namespace UpdateModelDescription
         private static void DevInfoToEventFixup(SqlConnection conn)
         {
             SqlCommand cmd = null;
-            int cmdTemp = 0;
+            int cntFixed = 0;
 
             try
             {
@@ -224,7 +224,7 @@ namespace UpdateModelDescription
                     }
 
                     j += 1;
-                    cmdTemp += 1;   // track the number of updated entries...
+                    cntFixed += 1;   // track the number of updated entries...
                 }
 
                 // process the next row in the loop...
@@ -232,7 +232,7 @@ namespace UpdateModelDescription
                 oReader = new XmlTextReader(sr);
                 oReader.XmlResolver = null;
             }
-            Console.WriteLine("Fixed " + cmdTemp + " entries in AssetHistory Table");
+            Console.WriteLine("Fixed " + cntFixed + " entries in AssetHistory Table");
             conn.Close();
         }
 
