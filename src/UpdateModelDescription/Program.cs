@@ -33,7 +33,6 @@ namespace UpdateModelDescription
 
         private static SqlConnection dbConnect()
         {
-            DataTable dt = new DataTable();
             string sqlInst = string.Empty;
             SqlConnection conn = null;
 
@@ -488,7 +487,7 @@ namespace UpdateModelDescription
                     Encoding ascii = System.Text.Encoding.ASCII;
                     int numOfChar = ascii.GetCharCount((byte[])rows[i]["UniqueID"]);
                     char[] chars = new Char[numOfChar];
-                    ascii.GetChars((byte[])rows[i]["UniqueID"], 0, numOfChar, chars, (int)0);
+                    ascii.GetChars((byte[])rows[i]["UniqueID"], 0, numOfChar, chars, 0);
                     string newName = new string(chars);
                     Console.WriteLine("Device {0} not Valid. Updating to {1}...", rows[i]["Name"].ToString(), newName);
                     cmd.Parameters.Clear();
